@@ -18,7 +18,7 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.GPIEastISO
 
             // The host custom data is read from the tags once, and it supplies the transaction,
             // batch, AVS, CVV, validation and sequence fields below.
-            GPIEastISOCustomHostTagData customData = BelneRex.DeserializeData<GPIEastISOCustomHostTagData>(tagsObj.GetStringValue(TagsObject.Element.HostCustomData));
+            GPIEastISOCustomHostTagData customData = B2Utilities.DeserializeData<GPIEastISOCustomHostTagData>(tagsObj.GetStringValue(TagsObject.Element.HostCustomData));
 
             string header = "<html><table border=\"0\" width=\"440\">";
 

@@ -39,7 +39,7 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.GPIEastISO
             _tagsObj = tagsObj;
 
             _ISO8583 = new HostEngineISO8583
-                (HostEngineISO8583.BitMapFormat.Ascii1537,
+                (HostEngineISO8583.BitMapFormat.BinaryBitMap,
                 new HostEngineISO8583.BitMapFunction(PackMessageID, null),                    //    0  message type ID
                 null,                                                                         //    1  bit map
                 null,                                                                         //    2  PAN
