@@ -86,7 +86,15 @@ namespace GPIEastISOExample
             };
 
             Console.WriteLine("Open " + config.Host.TerminalID + " (" + (config.Host.EnableHostSimulate ? "simulator" : config.Host.HostIPAddress + ":" + config.Host.HostIPPort) + "), settings in " + PTxCoreProperties.DriversFolder + "GPIEastISO.xml");
-            host.Open();
+            try
+            {
+                host.Open();
+            }
+            catch (PTxCoreException e)
+            {
+                Console.WriteLine("   refused: " + e.Message + " (status " + (TxnStatus)tags.GetIntValue(TagsObject.Element.template_txn_status) + ")");
+                return 1;
+            }
             try
             {
                 List<string> step = new List<string>();
