@@ -1042,6 +1042,7 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.GPIEastISO
 
             _hostMessageMACData.Clear();
             _hostMessageMACData.Set(1, "00");
+            _hostResponseMAC = "";
 
             _completedRetries.Set((int)Retry.DuplicateTxn, false);
 
