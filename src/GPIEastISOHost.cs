@@ -1429,6 +1429,7 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.GPIEastISO
                         break;
                     case PTxCore.TxnType.Void:
                     case PTxCore.TxnType.CashAdvance:
+                    case PTxCore.TxnType.VoidPreAuthorisation:
                         messageTypeIdentifier = HostEngineISO8583.MessageType._1200_RequestAuthorisation;
                         break;
                     case PTxCore.TxnType.KeyExchange:
