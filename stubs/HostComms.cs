@@ -45,8 +45,15 @@ namespace TELNOVO.PaymentTransactionEngine
             int port = System.Convert.ToInt32(connectParameters[1], System.Globalization.CultureInfo.InvariantCulture);
 
             _client = new TcpClient();
-            if (!_client.ConnectAsync(address, port).Wait(_timeout * 1000))
-                throw new IOException("Timed out connecting to " + address + ":" + port);
+            try
+            {
+                if (!_client.ConnectAsync(address, port).Wait(_timeout * 1000))
+                    throw new IOException("Timed out connecting to " + address + ":" + port);
+            }
+            catch (AggregateException e)
+            {
+                throw e.InnerException;
+            }
             _client.ReceiveTimeout = _timeout * 1000;
             _client.SendTimeout = _timeout * 1000;
             _stream = _client.GetStream();
