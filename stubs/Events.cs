@@ -72,7 +72,6 @@ namespace TELNOVO.PaymentTransactionEngine
 
     public enum AcquirerSslType
     {
-        None,
         BasicSsl
     }
 }

@@ -38,11 +38,6 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers
         }
 
         /// <summary>
-        /// The last text shown on the display.
-        /// </summary>
-        public string DisplayedText { get; private set; } = "";
-
-        /// <summary>
         /// Keys are 16 hex digits (DES keys); an empty MAC key leaves the pad with none.
         /// </summary>
         public bool LoadSessionKeys(string macKey, string pinKey, string balKey)
@@ -93,9 +88,11 @@ namespace TELNOVO.PaymentTransactionEngine.PINPadDrivers
             return _serialNumber;
         }
 
+        /// <summary>
+        /// A software pad has no display: the text is taken as shown.
+        /// </summary>
         public PINPadEvent DisplayText(Message.PINPadMessageID messageID, bool waitForKey)
         {
-            DisplayedText = messageID.ToString();
             return PINPadEvent.CommandComplete;
         }
 

@@ -55,12 +55,10 @@ namespace TELNOVO.PaymentTransactionEngine
 
     public abstract class ReportsBase : PrinterBase
     {
-        protected PTxCoreConfig _configObj;
         protected PTxCore.Language _reportLanguage;
 
         protected ReportsBase(PTxCoreConfig configObj)
         {
-            _configObj = configObj;
             _reportLanguage = configObj.Merchant.Language;
         }
 

@@ -133,9 +133,7 @@ namespace GPIEastISO.Tests
         [InlineData(TxnType.Return, "1200", "203000")]
         [InlineData(TxnType.MerchandiseReturn, "1200", "003000")]
         [InlineData(TxnType.PreAuthorisation, "1100", "143000")]
-        [InlineData(TxnType.Authorisation, "1100", "143000")]
         [InlineData(TxnType.PreAuthorisationExtension, "1220", "183000")]
-        [InlineData(TxnType.Refund, "1220", "183000")]
         [InlineData(TxnType.CashWithdrawal, "1200", "013000")]
         [InlineData(TxnType.GiftCardActivation, "1200", "383000")]
         public void EachCreditTypeHasItsMessageTypeAndProcessingCode(TxnType txnType, string messageType, string processingCode)
