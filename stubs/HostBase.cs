@@ -206,7 +206,8 @@ namespace TELNOVO.PaymentTransactionEngine
 
         /// <summary>
         /// True when the status is Ok and the host answered. Records the outcome: approved or
-        /// declined (reversed for a reversal), and for end of day whether the batch closed in or out of balance.
+        /// declined (reversed for a reversal), and for end of day whether the batch closed in or
+        /// out of balance.
         /// </summary>
         protected bool GetReturnStatus()
         {
