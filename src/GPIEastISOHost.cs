@@ -1395,6 +1395,7 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.GPIEastISO
                         messageTypeIdentifier = HostEngineISO8583.MessageType._1100_RequestAuthorisation;
                         break;
                     case PTxCore.TxnType.Void:
+                    case PTxCore.TxnType.CashAdvance:
                     case PTxCore.TxnType.VoidPreAuthorisation:
                         messageTypeIdentifier = HostEngineISO8583.MessageType._1400_ReversalRequest;
                         break;

@@ -100,5 +100,27 @@ namespace GPIEastISO.Tests
                 Assert.Contains("Bit25 - Reversal Reason Code: 4007", run.Log);
             }
         }
+
+        [Fact]
+        public void ADebitCashAdvanceOfADebitSaleGoesAsA1400AndIsApprovedOn006()
+        {
+            using (HostRun run = new HostRun())
+            {
+                run.Host.Open();
+                run.NewTransaction(TxnClass.Admin, TxnType.KeyExchange);
+                Assert.True(run.Host.Transaction());
+                run.NewDebitSale(500);
+                Assert.True(run.Host.Transaction());
+
+                run.Then(TxnType.CashAdvance);
+                Assert.True(run.Host.IsMsrTransactionTypeAllowed(TxnType.CashAdvance, TxnClass.Debit));
+                Assert.True(run.Host.Transaction());
+
+                Assert.Equal("006", run.ResponseCode);
+                Assert.Equal(ApprovalCode.ApprovalAdvice, run.Approval);
+                Assert.Contains("Message Type: 1400", run.Log);
+                Assert.Contains("Bit25 - Reversal Reason Code: 4000", run.Log);
+            }
+        }
     }
 }
