@@ -285,7 +285,7 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.GPIEastISO
                         messageID = "1410";
                         break;
                     default:
-                        throw new PTxCoreException(Message.GetOperatorText(Message.OperatorMessageID.HostDriverTransTypeInvalid) + ": " + _transactionClass.ToString());
+                        throw new PTxCoreException(Message.GetOperatorText(Message.OperatorMessageID.HostDriverTransTypeInvalid) + ": " + _transactionType.ToString());
                 }
             }
             else
@@ -318,7 +318,7 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.GPIEastISO
                         messageID = "1510";
                         break;
                     default:
-                        throw new PTxCoreException(Message.GetOperatorText(Message.OperatorMessageID.HostDriverTransTypeInvalid) + ": " + _transactionClass.ToString());
+                        throw new PTxCoreException(Message.GetOperatorText(Message.OperatorMessageID.HostDriverTransTypeInvalid) + ": " + _transactionType.ToString());
                 }
             }
 
