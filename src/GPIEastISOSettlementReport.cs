@@ -26,8 +26,8 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.GPIEastISO
             
             // The first host data tag holds the totals shown in every branch; the second is only
             // printed for the CollectingAdvicesBOR outcome.
-            GPIEastISOBatchTotals totalsObj = B2Utilities.DeserializeData<GPIEastISOBatchTotals>((string)tagsObj.GetStringValue(TagsObject.Element.ElementHostDataTag));
-            GPIEastISOBatchTotals std2TotalsObj = B2Utilities.DeserializeData<GPIEastISOBatchTotals>((string)tagsObj.GetStringValue(TagsObject.Element.ElementHostDataTag2));
+            GPIEastISOBatchTotals totalsObj = B2Utilities.DeserializeData<GPIEastISOBatchTotals>(tagsObj.GetStringValue(TagsObject.Element.ElementHostDataTag));
+            GPIEastISOBatchTotals std2TotalsObj = B2Utilities.DeserializeData<GPIEastISOBatchTotals>(tagsObj.GetStringValue(TagsObject.Element.ElementHostDataTag2));
             // The stored int is cast straight to the enum, so any value not matched below,
             // including unknown ones, falls through to the maintenance layout.
             PTxCore.TxnOutcome txnOutcome = (PTxCore.TxnOutcome)tagsObj.GetIntValue(TagsObject.Element.ElementTxnOutcome);
