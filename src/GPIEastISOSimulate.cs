@@ -631,8 +631,8 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.GPIEastISO
                 int valueLength = chipData.Length / 2;
 
                 byte[] fieldData = new byte[2 + valueLength];
-                fieldData[0] = B2Utilities.IntToBCD((int)(chipData.Length / 2) / 100);
-                fieldData[1] = B2Utilities.IntToBCD((int)(chipData.Length / 2) % 100);
+                fieldData[0] = B2Utilities.IntToBCD((chipData.Length / 2) / 100);
+                fieldData[1] = B2Utilities.IntToBCD((chipData.Length / 2) % 100);
 
                 Array.Copy(B2Utilities.StringToHexArray(chipData), 0, fieldData, 2, valueLength);
 
