@@ -699,13 +699,12 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.GPIEastISO
             // The invoice number is the time as ssmmHH, so replies within the same second share
             // it.
             string invoice = string.Format(CultureInfo.InvariantCulture, "{0:ssmmHH}", DateTime.Now);
-            int invoiceLength = invoice.Length;
 
-            byte[] fieldData = new byte[2 + invoiceLength];
+            byte[] fieldData = new byte[2 + invoice.Length];
             fieldData[0] = B2Utilities.IntToBCD(invoice.Length / 100);
             fieldData[1] = B2Utilities.IntToBCD(invoice.Length % 100);
 
-            Array.Copy(Encoding.ASCII.GetBytes(invoice), 0, fieldData, 2, invoiceLength);
+            Array.Copy(Encoding.ASCII.GetBytes(invoice), 0, fieldData, 2, invoice.Length);
 
             return fieldData;
         }
