@@ -1493,13 +1493,13 @@ namespace TELNOVO.PaymentTransactionEngine.HostDrivers.GPIEastISO
             string pan = _tagsObj.GetStringValue(TagsObject.Element.template_account_no);
             TriggerEventLog(EventLogArgs.Level.Diag, "Bit2 - PAN: " + PciDss.MaskPan(pan));
 
-            byte[] fldArrayLen = new byte[1 + (pan.Length / 2) + (pan.Length % 2)];
-            fldArrayLen[0] = B2Utilities.IntToBCD(pan.Length);
+            byte[] hostMsg = new byte[1 + (pan.Length / 2) + (pan.Length % 2)];
+            hostMsg[0] = B2Utilities.IntToBCD(pan.Length);
             if (pan.Length % 2 == 1)
                 pan += "F";
-            System.Array.Copy(B2Utilities.StringToHexArray(pan), 0, fldArrayLen, 1, pan.Length / 2);
+            System.Array.Copy(B2Utilities.StringToHexArray(pan), 0, hostMsg, 1, pan.Length / 2);
 
-            return fldArrayLen;
+            return hostMsg;
         }
 
         /// <summary>
